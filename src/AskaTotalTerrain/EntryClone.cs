@@ -75,7 +75,7 @@ namespace AskaTotalTerrain
         {
             foreach (var entry in _entries)
             {
-                if (entry._cloneId == id) { return entry._clone; }
+                if (entry._cloneId == id) { return (StructureTemplate?)entry._clone; }
             }
 
             return null;

@@ -6,6 +6,7 @@ using BepInEx.Bootstrap;
 using BepInEx.Unity.IL2CPP;
 using HarmonyLib;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using SandSailorStudio.TerrainTools;
 using SandSailorStudio.Inventory;
 using SSSGame;
 using UnityEngine;

@@ -79,7 +79,7 @@ internal static class PlacementOverlay
     private static void Draw(Vector3 start, Vector3 finish, float width, float sideBlend)
     {
         TerrainGround.Instance.Refresh();
-        var (s, f) = EarthworkPlanner.Ends(new GroundPoint(start.x, start.z), new GroundPoint(finish.x, finish.z), TerrainGround.Instance);
+        var (s, f, _, _) = EarthworkPlanner.Ends(new GroundPoint(start.x, start.z), new GroundPoint(finish.x, finish.z), TerrainGround.Instance);
         if (MathF.Sqrt(((f.X - s.X) * (f.X - s.X)) + ((f.Z - s.Z) * (f.Z - s.Z))) < 0.5f)
         {
             Hide();

@@ -4,6 +4,7 @@ using AskaTotalTerrain.Core;
 using BepInEx;
 using SandSailorStudio.Storage;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace AskaTotalTerrain;
 

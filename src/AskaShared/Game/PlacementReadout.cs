@@ -83,6 +83,68 @@ namespace AskaShared.Game
             DestroyLabel();
         }
 
+        /// <summary>
+        /// Every frame: while a readout is begun, keeps a copy of the top prompt row one row above it,
+        /// showing the readout's text, and hides it while no row shows.
+        /// </summary>
+        public static void Tick()
+        {
+            if (_text == null) return;
+
+            try
+            {
+                InteractSlot top = TopRow(out Vector3 pitch);
+                if (top == null)
+                {
+                    Show(false);
+                    return;
+                }
+
+                // A new top row is copied afresh, so the copy always looks like the row it sits on.
+                if (_label == null || top.Pointer != _labelSource) CopyRow(top);
+                if (_labelText == null)
+                {
+                    Show(false);
+                    LogError("the top prompt row has no text to copy");
+                    return;
+                }
+
+                _label.transform.position = top.transform.position + pitch;
+                string text = _text();
+                // The text is set only when it changes, so the row is not laid out again every frame.
+                if (text != _shown)
+                {
+                    _labelText.text = text;
+                    _shown = text;
+                }
+                Show(true);
+            }
+            catch (Exception ex)
+            {
+                Show(false);
+                LogError($"tick threw {ex.GetType().Name}: {ex.Message}");
+            }
+        }
+
+        private static void CopyRow(InteractSlot top)
+        {
+            DestroyLabel();
+            Transform source = top.transform;
+            _label = UnityEngine.Object.Instantiate(top.gameObject, source.parent);
+            _label.name = _mod + "_Readout";
+            _labelSource = top.Pointer;
+
+            Transform copy = _label.transform;
+            _labelText = Counterpart<TMP_Text>(source, copy, top.GetComponentInChildren<TMP_Text>(true));
+            // The copy's other parts, such as its key icon, are hidden. A child that is or holds
+            // the text stays.
+            for (int i = 0; i < copy.childCount; i++)
+            {
+                Transform child = copy.GetChild(i);
+                if (_labelText == null || PathFrom(child, _labelText.transform) == null) Hide(child);
+            }
+        }
+
         /// <summary>Starts collecting the slots the game names during a widget refresh.</summary>
         public static void BeforeRefreshWidgetData()
         {

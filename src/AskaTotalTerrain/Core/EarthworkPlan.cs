@@ -629,14 +629,14 @@ public static class LevelLimits
     /// The earthwork limits one Apply of a Level shape works to.
     /// </summary>
     public static readonly EarthworkLimits Earthwork = new(
-        MinRange: CellSize,
-        MaxRange: MaxSize,
-        MinLateral: CellSize,
-        MaxLateral: MaxSize,
-        MinLongitudinal: 0f,
-        MaxLongitudinal: 0f,
+        MinWidth: CellSize,
+        MaxWidth: MaxSize,
+        MinLength: CellSize,
+        MaxLength: MaxSize,
+        MinSideBlend: 0f,
+        MaxSideBlend: 0f,
         MinHeightOffset: -LevelLimits.MaxHeightLimit,
         MaxHeightOffset: LevelLimits.MaxHeightLimit,
-        HeightOffsetStep: HeightOffsetStep,
-        MaxEdgeMargin: MaxBlend);
+        MinBlendBand: HeightOffsetStep,
+        MaxBlendBand: MaxBlend);
 }

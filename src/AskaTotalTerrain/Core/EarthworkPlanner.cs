@@ -106,7 +106,7 @@ public static class EarthworkPlanner
                     Row: row,
                     X: low.X + along.Item1 * beside + across.Item1 * across0,
                     Z: low.Z + along.Item2 * beside + across.Item2 * across0,
-                    Height: strip.ColumnHeight(ghostColumn, t),
+                    TargetHeight: strip.ColumnHeight(ghostColumn, t),
                     Weight: weight));
             }
         }

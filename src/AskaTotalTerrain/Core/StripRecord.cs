@@ -28,8 +28,7 @@ public readonly record struct StripRecord(
     public string ToText()
     {
         string text = FormattableString.Invariant(
-            $"{Version} kind={Kind} width={Number(Width)} sideBlend={Number(SideBlend)} " +
-            $"start={Number(Start.X)},{Number(Start.Z)} finish={Number(Finish.X)},{Number(Finish.Z)}");
+            $"{Version} kind={Kind} width={Number(Width)} sideBlend={Number(SideBlend)} start={Number(Start.X)},{Number(Start.Z)} finish={Number(Finish.X)},{Number(Finish.Z)}");
 
         // Appended only when present, so a non-Level line has no shape field at all.
         return Shape.HasValue ? $"{text} shape={Shape.Value}" : text;
