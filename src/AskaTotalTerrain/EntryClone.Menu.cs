@@ -21,7 +21,7 @@ namespace AskaTotalTerrain
         // tab without that item is left as it is and tried again on its next opening.
         private void AppendToTab(TabButton button)
         {
-            if (_tabListed || _clone == null || button == null) { return; }
+            if (_tabListed || _clone == null) { return; }
             Il2CppSystem.Collections.Generic.List<ItemInfo> items = button.items;
             int beside = IndexOfId(items, ListedBesideId);
             if (beside < 0) { return; }
@@ -38,16 +38,17 @@ namespace AskaTotalTerrain
         {
             try
             {
-                if (_entries.Length == 0 || nodeTemplate == null) { return; }
                 EntryClone head = _entries[0];
                 if (!head.Is(nodeTemplate.TryCast<StructureTemplate>())) { return; }
 
+                // Noted before the first add, so the finalizer takes off whatever was added even if an
+                // add throws.
+                _stackedOn = head;
                 Il2CppSystem.Collections.Generic.List<NodeTemplate> upgrades = ((StructureTemplate)head._clone!).structureUpgrades;
                 for (int i = 1; i < _entries.Length; i++)
                 {
                     if (_entries[i]._clone != null) { upgrades.Add(_entries[i]._clone); }
                 }
-                _stackedOn = head;
             }
             catch (Exception exception)
             {
