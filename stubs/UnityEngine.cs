@@ -154,9 +154,9 @@ namespace UnityEngine
         internal override void OnDestroyed()
         {
             base.OnDestroyed();
-            foreach (var component in Components.ToArray()) Destroy(component);
             foreach (var child in transform.Children.ToArray()) Destroy(child.gameObject);
             transform.SetParent(null, true);
+            foreach (var component in Components.ToArray()) Destroy(component);
         }
 
         internal override Object Copy(Transform parent)

@@ -1,0 +1,78 @@
+using AskaTotalTerrain.Core;
+using SSSGame;
+using StandIn;
+using UnityEngine;
+using Xunit;
+
+namespace AskaTotalTerrain.Tests;
+
+public class ReloadTests
+{
+    private static string FileOf(string session) => Path.Combine(Host.ConfigPath, "TotalTerrain", $"strips-{session}.txt");
+
+    private static Structure Strip(GameWorld world, int id, float z)
+    {
+        world.Builder.Pick(world.Database.GetItem(id).TryCast<StructureTemplate>());
+        world.Builder.splineTool.LayMarker(60f, z);
+        world.Builder.splineTool.LayMarker(80f, z);
+        Engine.Frame();
+        return world.Builder.Build();
+    }
+
+    private static Structure Level(GameWorld world, int id, float x)
+    {
+        world.Builder.Pick(world.Database.GetItem(id).TryCast<StructureTemplate>());
+        world.Builder.dimensionsTool.SetFirstPost(x, 60f);
+        world.Builder.dimensionsTool.Drag(10, 10, 0f);
+        Engine.Frame();
+        return world.Builder.Build();
+    }
+
+    private static int[] Templates(GameWorld world) =>
+        Enumerable.Range(0, world.Settlement.GetStructures().Count).Select(i => world.Settlement.GetStructures()[i].Template.id).ToArray();
+
+    [Fact]
+    public void ReloadedSaveGivesBackTemplatesRecordsAndOvalsAndPrunesTheGoneStrip()
+    {
+        var world = Host.World("reload-job");
+        Engine.Frames(2);
+        Strip(world, 919191601, 100f);
+        Strip(world, 919191603, 120f);
+        var gone = Strip(world, 919191601, 140f);
+        Level(world, 919191602, 120f);
+        Level(world, 919191604, 160f);
+        Engine.Seconds(1f);
+        Assert.Equal(5, File.ReadAllLines(FileOf("reload-job")).Length);
+        world.Remove(gone);
+        var save = world.Save();
+
+        var log = Host.Watch();
+        // The session comes after the settlement has filled, so the oval's grid was rebuilt with no record.
+        world = Host.World(null, save: save);
+        Engine.Seconds(3f);
+        var reloaded = world.Settlement.GetStructures();
+        var oval = reloaded[3].GetComponentInChildren<TerraformingGrid>();
+        Assert.Null(StripRecordStore.SessionId);
+        Assert.True(oval.grid[0]);
+        world.Storage.ActiveSessionID = "reload-job";
+        Engine.Seconds(3f);
+        Assert.Contains(log(), l => l.Contains("loaded 5 unfinished strips for session reload-job"));
+        Assert.Equal(new[] { 919191601, 919191603, 919191602, 919191604 }, Templates(world));
+
+        var strike = reloaded[0].GetComponentInChildren<TerraformingSplineInteraction>();
+        strike.LevelSection(0);
+        Assert.Equal(HoeStroke.LevelOverlapFor(1), strike.heightmapTool.LastSampleOverlapCount);
+        var hoe = reloaded[2].GetComponentInChildren<TerraformingFieldInteraction>();
+        hoe.TryLevelTile(0);
+        Assert.Equal(0f, hoe.heightmapTool.radius);
+
+        Engine.Seconds(27f);
+        Assert.DoesNotContain(log(), l => l.Contains("deleted"));
+        Engine.Seconds(1f);
+        Assert.False(oval.grid[0]);
+        Assert.False(oval.CellShown[0]);
+        Assert.True(oval.grid[14]);
+        Assert.Contains(log(), l => l.Contains("deleted 1 records whose strip is gone"));
+        Assert.Equal(4, File.ReadAllLines(FileOf("reload-job")).Length);
+    }
+}
