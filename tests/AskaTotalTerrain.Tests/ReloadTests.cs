@@ -28,6 +28,18 @@ public class ReloadTests
         return world.Builder.Build();
     }
 
+    private static string Line(string session, float x) =>
+        StripLine.Format(StripKey.From(session, x, 0f, 30f, x, 0f, 30f), StripRecord.Level(1f, new GroundPoint(x, 30f), LevelShapeKind.Rectangle));
+
+    private static string[] Write(string session, params string[] lines)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(FileOf(session)));
+        File.WriteAllLines(FileOf(session), lines);
+        return lines;
+    }
+
+    private static readonly SavedStructure[] House = { new(2001, new Vector3(50f, 15f, 50f), 0f, default, 0f, null) };
+
     private static int[] Templates(GameWorld world) =>
         Enumerable.Range(0, world.Settlement.GetStructures().Count).Select(i => world.Settlement.GetStructures()[i].Template.id).ToArray();
 
@@ -35,7 +47,8 @@ public class ReloadTests
     public void ReloadedSaveGivesBackTemplatesRecordsAndOvalsAndPrunesTheGoneStrip()
     {
         var world = Host.World("reload-job");
-        Engine.Frames(2);
+        // The ground's tiles are read again a second after the last read.
+        Engine.Seconds(1.1f);
         Strip(world, 919191601, 100f);
         Strip(world, 919191603, 120f);
         var gone = Strip(world, 919191601, 140f);
@@ -74,5 +87,50 @@ public class ReloadTests
         Assert.True(oval.grid[14]);
         Assert.Contains(log(), l => l.Contains("deleted 1 records whose strip is gone"));
         Assert.Equal(4, File.ReadAllLines(FileOf("reload-job")).Length);
+    }
+
+    [Fact]
+    public void UnreadableAndForeignLinesAreKeptThroughEveryRewrite()
+    {
+        var kept = new[] { "not a record", Line("another-session", 40f) };
+        Write("reload-lines", kept[0], Line("reload-lines", 30f), kept[1]);
+        var log = Host.Watch();
+        var world = Host.World("reload-lines", save: House);
+        Engine.Seconds(31f);
+        Assert.Contains(log(), l => l.Contains("line 3 is skipped and kept as it is: the line belongs to session another-session"));
+        Assert.Equal(kept, File.ReadAllLines(FileOf("reload-lines")));
+
+        Level(world, 919191602, 120f);
+        Assert.Equal(kept, File.ReadAllLines(FileOf("reload-lines")).Skip(1));
+    }
+
+    [Fact]
+    public void AFileThatCannotBeReadIsNeverWritten()
+    {
+        var lines = Write("reload-locked", Line("reload-locked", 30f));
+        var log = Host.Watch();
+        GameWorld world;
+        // An exclusive lock stops every reader, root too.
+        using (new FileStream(FileOf("reload-locked"), FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            world = Host.World("reload-locked");
+            Engine.Frame();
+        }
+        Engine.Seconds(31f);
+        Level(world, 919191602, 120f);
+        Assert.Contains(log(), l => l.Contains("cannot be read") && l.Contains("the file is left as it is"));
+        Assert.Contains(log(), l => l.Contains("added session=reload-locked"));
+        Assert.Equal(lines, File.ReadAllLines(FileOf("reload-locked")));
+    }
+
+    [Fact]
+    public void NothingIsPrunedWhileNoSettlementStructureHasLoaded()
+    {
+        var lines = Write("reload-empty", Line("reload-empty", 30f));
+        var log = Host.Watch();
+        Host.World("reload-empty");
+        Engine.Seconds(40f);
+        Assert.Single(log(), l => l.Contains("no settlement structure is loaded, so no record was checked"));
+        Assert.Equal(lines, File.ReadAllLines(FileOf("reload-empty")));
     }
 }
