@@ -30,6 +30,9 @@ namespace StandIn
         /// <summary>Seconds after the world shows before a save's structures are back in the settlement.</summary>
         public const float SettlementFillSeconds = 2f;
 
+        /// <summary>Seconds the clock moves on while a world loads.</summary>
+        public const float LoadingSeconds = 3f;
+
         public ItemInfoDatabase Database;
         public LocalizationManager Localization;
         public StorageManager Storage;
@@ -54,6 +57,7 @@ namespace StandIn
             GameManagers.Managers.Clear();
             InputManager.controls = null;
 
+            Time.time += LoadingSeconds;
             var world = new GameWorld();
             world.MakeTerrain(height);
             var managers = new GameObject("Managers");
