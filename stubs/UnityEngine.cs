@@ -154,9 +154,10 @@ namespace UnityEngine
         internal override void OnDestroyed()
         {
             base.OnDestroyed();
+            Transform own = transform;
             foreach (var component in Components.ToArray()) Destroy(component);
-            foreach (var child in transform.Children.ToArray()) Destroy(child.gameObject);
-            transform.SetParent(null, true);
+            foreach (var child in own.Children.ToArray()) Destroy(child.gameObject);
+            own.SetParent(null, true);
         }
 
         internal override Object Copy(Transform parent)
