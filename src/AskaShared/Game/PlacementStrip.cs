@@ -50,8 +50,8 @@ namespace AskaShared.Game
             EndLine = endLine;
         }
 
-        /// <summary>Lays out the marks for a strip along <paramref name="centre"/>.</summary>
-        /// <param name="centre">The strip's centre line, at least two points apart.</param>
+        /// <summary>Lays out the marks for a strip along <paramref name="centre"/>, from its first point to its last.</summary>
+        /// <param name="centre">The strip's centre line; its first and last points must lie apart.</param>
         /// <param name="halfWidth">Half the strip's width: how far each edge is from the centre line.</param>
         /// <param name="sideBlend">How far past each edge the side blend reaches.</param>
         /// <param name="pathSpacing">The most distance between neighbouring points of a path, so a
@@ -63,85 +63,48 @@ namespace AskaShared.Game
             IReadOnlyList<(float X, float Z)> centre, float halfWidth, float sideBlend,
             float pathSpacing, float bracketArm, float sizeLineGap)
         {
-            if (centre == null) throw new ArgumentNullException(nameof(centre));
-            if (!(pathSpacing > 0f)) throw new ArgumentOutOfRangeException(nameof(pathSpacing), pathSpacing, "must be above zero");
-
-            // Stations along the centre line, each with the unit direction to its left. Where two
-            // segments meet, the station takes the average of their two directions.
-            var stations = new List<(float X, float Z)>();
-            var lefts = new List<(float X, float Z)>();
-            for (int i = 0; i + 1 < centre.Count; i++)
-            {
-                (float X, float Z) from = centre[i], to = centre[i + 1];
-                float dx = to.X - from.X, dz = to.Z - from.Z;
-                float length = MathF.Sqrt(dx * dx + dz * dz);
-                if (length <= 0f) continue;
-
-                // Turning the direction a quarter turn anticlockwise gives the left: heading along
-                // +Z, the left is -X.
-                (float X, float Z) left = (-dz / length, dx / length);
-                if (stations.Count == 0)
-                {
-                    stations.Add(from);
-                    lefts.Add(left);
-                }
-                else
-                {
-                    (float X, float Z) before = lefts[lefts.Count - 1];
-                    lefts[lefts.Count - 1] = Unit(before.X + left.X, before.Z + left.Z, left);
-                }
-
-                int steps = (int)MathF.Ceiling(length / pathSpacing);
-                for (int step = 1; step <= steps; step++)
-                {
-                    float t = (float)step / steps;
-                    stations.Add((from.X + dx * t, from.Z + dz * t));
-                    lefts.Add(left);
-                }
-            }
-            if (stations.Count == 0) throw new ArgumentException("The centre line needs two points apart.", nameof(centre));
+            (float X, float Z) start = centre[0], end = centre[centre.Count - 1];
+            float dx = end.X - start.X, dz = end.Z - start.Z;
+            float length = MathF.Sqrt(dx * dx + dz * dz);
+            (float X, float Z) forward = (dx / length, dz / length);
+            // Turning the direction a quarter turn anticlockwise gives the left: heading along +Z, the
+            // left is -X.
+            (float X, float Z) left = (-forward.Z, forward.X);
 
             float outer = halfWidth + sideBlend;
             // A strip narrower than twice the gap has its size lines meet on the centre line
             // rather than cross.
             float sizeLine = MathF.Max(0f, halfWidth - sizeLineGap);
-
-            int last = stations.Count - 1;
-            (float X, float Z) startLeft = lefts[0], endLeft = lefts[last];
-            // Forward is the left turned back a quarter turn.
-            (float X, float Z) startForward = (startLeft.Z, -startLeft.X), endForward = (endLeft.Z, -endLeft.X);
-            (float X, float Z) startLeftCorner = Offset(stations[0], startLeft, halfWidth);
-            (float X, float Z) startRightCorner = Offset(stations[0], startLeft, -halfWidth);
-            (float X, float Z) endLeftCorner = Offset(stations[last], endLeft, halfWidth);
-            (float X, float Z) endRightCorner = Offset(stations[last], endLeft, -halfWidth);
+            (float X, float Z) startLeftCorner = Offset(start, left, halfWidth);
+            (float X, float Z) startRightCorner = Offset(start, left, -halfWidth);
+            (float X, float Z) endLeftCorner = Offset(end, left, halfWidth);
+            (float X, float Z) endRightCorner = Offset(end, left, -halfWidth);
 
             // Each arm points from its corner into the block face: across toward the other edge
             // and along toward the other end.
             var brackets = new List<IReadOnlyList<(float X, float Z)>>
             {
-                Bracket(startLeftCorner, startLeft, -bracketArm, startForward, bracketArm, pathSpacing),
-                Bracket(startRightCorner, startLeft, bracketArm, startForward, bracketArm, pathSpacing),
-                Bracket(endLeftCorner, endLeft, -bracketArm, endForward, -bracketArm, pathSpacing),
-                Bracket(endRightCorner, endLeft, bracketArm, endForward, -bracketArm, pathSpacing),
+                Bracket(startLeftCorner, left, -bracketArm, forward, bracketArm, pathSpacing),
+                Bracket(startRightCorner, left, bracketArm, forward, bracketArm, pathSpacing),
+                Bracket(endLeftCorner, left, -bracketArm, forward, -bracketArm, pathSpacing),
+                Bracket(endRightCorner, left, bracketArm, forward, -bracketArm, pathSpacing),
             };
 
+            // Every path beside the centre line has the same length, so each gets the same number of
+            // points, as a fill between two of them needs.
             return new PlacementStrip(
-                Beside(stations, lefts, halfWidth), Beside(stations, lefts, outer),
-                Beside(stations, lefts, -halfWidth), Beside(stations, lefts, -outer),
-                Beside(stations, lefts, sizeLine), Beside(stations, lefts, -sizeLine),
+                Beside(start, end, left, halfWidth, pathSpacing), Beside(start, end, left, outer, pathSpacing),
+                Beside(start, end, left, -halfWidth, pathSpacing), Beside(start, end, left, -outer, pathSpacing),
+                Beside(start, end, left, sizeLine, pathSpacing), Beside(start, end, left, -sizeLine, pathSpacing),
                 brackets,
                 Line(startLeftCorner, startRightCorner, pathSpacing),
                 Line(endLeftCorner, endRightCorner, pathSpacing));
         }
 
-        /// <summary>The path <paramref name="distance"/> to the left of the stations (negative is right).</summary>
+        /// <summary>The path <paramref name="distance"/> to the left of the centre line (negative is right).</summary>
         private static List<(float X, float Z)> Beside(
-            List<(float X, float Z)> stations, List<(float X, float Z)> lefts, float distance)
-        {
-            var path = new List<(float X, float Z)>(stations.Count);
-            for (int i = 0; i < stations.Count; i++) path.Add(Offset(stations[i], lefts[i], distance));
-            return path;
-        }
+            (float X, float Z) start, (float X, float Z) end, (float X, float Z) left, float distance, float spacing) =>
+            Line(Offset(start, left, distance), Offset(end, left, distance), spacing);
 
         private static List<(float X, float Z)> Bracket(
             (float X, float Z) corner, (float X, float Z) left, float across,
@@ -179,12 +142,5 @@ namespace AskaShared.Game
 
         private static (float X, float Z) Offset((float X, float Z) point, (float X, float Z) direction, float distance) =>
             (point.X + direction.X * distance, point.Z + direction.Z * distance);
-
-        /// <summary>(x, z) scaled to unit length, or <paramref name="fallback"/> where it has none.</summary>
-        private static (float X, float Z) Unit(float x, float z, (float X, float Z) fallback)
-        {
-            float length = MathF.Sqrt(x * x + z * z);
-            return length > 0f ? (x / length, z / length) : fallback;
-        }
     }
 }
