@@ -153,6 +153,7 @@ namespace UnityEngine
 
         internal override void OnDestroyed()
         {
+            var transform = this.transform;
             base.OnDestroyed();
             foreach (var component in Components.ToArray()) Destroy(component);
             foreach (var child in transform.Children.ToArray()) Destroy(child.gameObject);
