@@ -47,10 +47,10 @@ public class EarthworkTests
         return structure;
     }
 
-    private static Structure BuildLevel(GameWorld world, int id, int tilesX, int tilesZ)
+    private static Structure BuildLevel(GameWorld world, int id, int tilesX, int tilesZ, float postX = 50f)
     {
         world.Builder.Pick(world.Database.GetItem(id).TryCast<StructureTemplate>());
-        world.Builder.dimensionsTool.SetFirstPost(50f, 50f);
+        world.Builder.dimensionsTool.SetFirstPost(postX, 50f);
         world.Builder.dimensionsTool.Drag(tilesX, tilesZ, 0f);
         WheelTo(() => LevelSettings.HeightOffset, 1f, false);
         WheelTo(() => LevelSettings.Blend, 1f, true);
@@ -70,6 +70,23 @@ public class EarthworkTests
         Assert.Equal("session=earth-record first=20.00,12.00,50.00 last=60.00,16.00,50.00 | v1 kind=Slope width=6 sideBlend=1 start=20,50 finish=60,50", lines[0]);
         Assert.EndsWith("| v1 kind=Ramp width=6 sideBlend=1 start=20,80 finish=30,80", lines[1]);
         Assert.Contains(log(), line => line.Contains("[records] added session=earth-record"));
+    }
+
+    [Fact]
+    public void StripsWithOneMarkerOrWhosePointsNeverArriveAreLoggedAndNotRecorded()
+    {
+        var log = Host.Watch();
+        var world = Load("earth-unrecorded");
+        world.Builder.Pick(world.Database.GetItem(RampId).TryCast<StructureTemplate>());
+        world.Builder.splineTool.LayMarker(20f, 50f);
+        world.Builder.Build();
+        world.Settlement.NetworkFrames = 1000;
+        BuildStrip(world, SlopeId, 20f, 80f, 30f, 80f);
+        Engine.Seconds(5f);
+
+        Assert.False(File.Exists(RecordFile("earth-unrecorded")));
+        Assert.Contains(log(), line => line.Contains("a Ramp was built with 1 markers placed, so it has no record"));
+        Assert.Contains(log(), line => line.Contains("a Slope's control points or the save's session id did not arrive within 5 s"));
     }
 
     [Fact]
@@ -151,5 +168,10 @@ public class EarthworkTests
         Assert.Equal(11f, GameWorld.GroundAt(53f, 51f), 3);
         Assert.Equal(10.5f, GameWorld.GroundAt(53f, 49.5f), 3);
         Assert.Equal(10f, GameWorld.GroundAt(53f, 49f), 3);
+
+        // The game's own Level field keeps the game's stroke.
+        var field = BuildLevel(world, GameWorld.LevelFieldId, 4, 3, 80f).GetComponentInChildren<TerraformingFieldInteraction>();
+        field.TryLevelTile(1);
+        Assert.Equal(0.5f, field.heightmapTool.radius);
     }
 }
