@@ -153,6 +153,7 @@ namespace UnityEngine
 
         internal override void OnDestroyed()
         {
+            var transform = this.transform;
             base.OnDestroyed();
             foreach (var child in transform.Children.ToArray()) Destroy(child.gameObject);
             transform.SetParent(null, true);
