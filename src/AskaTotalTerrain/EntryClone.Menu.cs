@@ -14,7 +14,7 @@ namespace AskaTotalTerrain
         /// </summary>
         internal bool Is(StructureTemplate? template)
         {
-            return template != null && _clonePointer != 0 && template.Pointer == _clonePointer;
+            return template != null && template.Pointer == _clonePointer;
         }
 
         // Lists the clone right after the head's source, once per world and only once the clone exists. A
