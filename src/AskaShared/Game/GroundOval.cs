@@ -45,21 +45,12 @@ namespace AskaShared.Game
             float right = _halfX * cos;
             float forward = _halfZ * sin;
 
-            // The normal of an oval at this angle runs along (halfZ cos, halfX sin). A round oval
-            // of no size has none, so it is pushed straight out along the angle instead.
+            // The normal of an oval at this angle runs along (halfZ cos, halfX sin).
             float normalRight = _halfZ * cos;
             float normalForward = _halfX * sin;
             float length = Mathf.Sqrt(normalRight * normalRight + normalForward * normalForward);
-            if (length > 0f)
-            {
-                right += outward * normalRight / length;
-                forward += outward * normalForward / length;
-            }
-            else
-            {
-                right += outward * cos;
-                forward += outward * sin;
-            }
+            right += outward * normalRight / length;
+            forward += outward * normalForward / length;
 
             // Turned as RectangleShape.WorldPoint turns: with a yaw of 90, 1 m forward lands at
             // X + 1 and 1 m right lands at Z - 1.

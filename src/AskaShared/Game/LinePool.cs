@@ -42,8 +42,8 @@ namespace AskaShared.Game
 
         public LinePool(string name, GroundHeightSource ground)
         {
-            _name = name ?? throw new ArgumentNullException(nameof(name));
-            _ground = ground ?? throw new ArgumentNullException(nameof(ground));
+            _name = name;
+            _ground = ground;
         }
 
         /// <summary>Hides everything the previous frame drew, so its renderers can be used again.</summary>
