@@ -86,6 +86,17 @@ public class PlacementTests
         Assert.True(InputManager.controls.m_Camera_CameraZoom.enabled);
         Assert.Null(ReadoutText());
         Assert.Empty(Lines("TotalTerrainOverlay"));
+
+        // A diagonal Ramp whose side paths measure a hair apart still gets both fills.
+        world.Builder.Pick(Template<SplineStructureTemplate>(world, 919191603));
+        world.Builder.splineTool.LayMarker(120f, 140f);
+        world.Builder.splineTool.LayMarker(150f, 180f);
+        Notches(1);
+        Notches(8, alt: true);
+        Assert.Equal((6f, 1f), (StripSettings.Width, StripSettings.SideBlend));
+        Assert.Equal(10, Lines("TotalTerrainOverlay").Length);
+        Assert.Equal(2, UnityEngine.Object.FindObjectsOfType<MeshRenderer>().Count(r => r.enabled && r.transform.parent.name == "TotalTerrainOverlay"));
+        world.Builder.Cancel();
     }
 
     [Fact]

@@ -90,12 +90,13 @@ namespace AskaShared.Game
                 Bracket(endRightCorner, left, bracketArm, forward, -bracketArm, pathSpacing),
             };
 
-            // Every path beside the centre line has the same length, so each gets the same number of
-            // points, as a fill between two of them needs.
+            // Every path beside the centre line gets the centre line's number of points, as a fill
+            // between two of them needs; each measured on its own could round to another count.
+            int steps = Steps(length, pathSpacing);
             return new PlacementStrip(
-                Beside(start, end, left, halfWidth, pathSpacing), Beside(start, end, left, outer, pathSpacing),
-                Beside(start, end, left, -halfWidth, pathSpacing), Beside(start, end, left, -outer, pathSpacing),
-                Beside(start, end, left, sizeLine, pathSpacing), Beside(start, end, left, -sizeLine, pathSpacing),
+                Beside(start, end, left, halfWidth, steps), Beside(start, end, left, outer, steps),
+                Beside(start, end, left, -halfWidth, steps), Beside(start, end, left, -outer, steps),
+                Beside(start, end, left, sizeLine, steps), Beside(start, end, left, -sizeLine, steps),
                 brackets,
                 Line(startLeftCorner, startRightCorner, pathSpacing),
                 Line(endLeftCorner, endRightCorner, pathSpacing));
@@ -103,8 +104,12 @@ namespace AskaShared.Game
 
         /// <summary>The path <paramref name="distance"/> to the left of the centre line (negative is right).</summary>
         private static List<(float X, float Z)> Beside(
-            (float X, float Z) start, (float X, float Z) end, (float X, float Z) left, float distance, float spacing) =>
-            Line(Offset(start, left, distance), Offset(end, left, distance), spacing);
+            (float X, float Z) start, (float X, float Z) end, (float X, float Z) left, float distance, int steps)
+        {
+            var path = new List<(float X, float Z)>();
+            AddLine(path, Offset(start, left, distance), Offset(end, left, distance), 0f, steps);
+            return path;
+        }
 
         private static List<(float X, float Z)> Bracket(
             (float X, float Z) corner, (float X, float Z) left, float across,
@@ -125,20 +130,23 @@ namespace AskaShared.Game
 
         /// <summary>
         /// Adds a straight run from one point to another, with a point at least every
-        /// <paramref name="spacing"/>. A path that already has points is taken to end at
-        /// <paramref name="from"/>, so that point is not added twice.
+        /// <paramref name="spacing"/>, or in the given number of <paramref name="steps"/>. A path that
+        /// already has points is taken to end at <paramref name="from"/>, so that point is not added twice.
         /// </summary>
         private static void AddLine(
-            List<(float X, float Z)> path, (float X, float Z) from, (float X, float Z) to, float spacing)
+            List<(float X, float Z)> path, (float X, float Z) from, (float X, float Z) to, float spacing, int steps = 0)
         {
             float dx = to.X - from.X, dz = to.Z - from.Z;
-            int steps = Math.Max(1, (int)MathF.Ceiling(MathF.Sqrt(dx * dx + dz * dz) / spacing));
+            if (steps == 0)
+                steps = Steps(MathF.Sqrt(dx * dx + dz * dz), spacing);
             for (int step = path.Count == 0 ? 0 : 1; step <= steps; step++)
             {
                 float t = (float)step / steps;
                 path.Add((from.X + dx * t, from.Z + dz * t));
             }
         }
+
+        private static int Steps(float length, float spacing) => Math.Max(1, (int)MathF.Ceiling(length / spacing));
 
         private static (float X, float Z) Offset((float X, float Z) point, (float X, float Z) direction, float distance) =>
             (point.X + direction.X * distance, point.Z + direction.Z * distance);
