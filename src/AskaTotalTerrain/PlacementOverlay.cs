@@ -111,9 +111,9 @@ internal static class PlacementOverlay
         }
 
         // The two ends, in plain colours, so it is clear which place one of them is.
-        var level = PlacementMarkers.Entry!.Kind == EarthworkKind.Ramp;
-        Path(marks.StartLine, level ? PlacementLineStyle.LevelColor : PlacementLineStyle.TopColor, 0.05f);
-        Path(marks.EndLine, level ? PlacementLineStyle.LevelColor : PlacementLineStyle.BottomColor, 0.05f);
+        var level = PlacementMarkers.Entry!.Kind != EarthworkKind.Ramp;
+        Path(marks.StartLine, level ? PlacementLineStyle.LevelColor : PlacementLineStyle.BottomColor, 0.05f);
+        Path(marks.EndLine, level ? PlacementLineStyle.LevelColor : PlacementLineStyle.TopColor, 0.05f);
     }
 
     // Where part of the shape is missing, say so once and leave the rest up, rather than abandoning

@@ -373,11 +373,11 @@ internal static class LevelOverlay
 		}
 		catch (ArgumentOutOfRangeException)
 		{
-			HideLines();
+			Hide();
 		}
 		catch (InvalidOperationException exception)
 		{
-			HideLines();
+			Hide();
 			LogError("no target to show: " + exception.Message);
 		}
 	}

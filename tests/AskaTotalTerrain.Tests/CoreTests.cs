@@ -65,6 +65,7 @@ public class CoreTests
         var markers = new MarkerPair(new GroundPoint(10f, 0f), new GroundPoint(0f, 0f));
         var slope = EarthworkPlanner.Plan(EarthworkKind.Slope, markers, StripLimits.Settings(2f, 1f), new Tilted());
         var ramp = EarthworkPlanner.Plan(EarthworkKind.Ramp, markers, StripLimits.Settings(2f, 1f), new Tilted());
+        Assert.Equal((new GroundPoint(0f, 0f), new GroundPoint(10f, 0f), 0f, 10f), EarthworkPlanner.Ends(markers.Start, markers.Finish, new Tilted()));
 
         // The outer column stands 0.75 m across: the ground there is 1.5 m at the low end and 11.5 m at the high end.
         Assert.True(slope.TryTargetHeightAt(5f, 0.75f, out float column));

@@ -73,12 +73,11 @@ public class PlacementTests
         Assert.Equal((5.5f, 0.2f), (StripSettings.Width, StripSettings.SideBlend));
         Assert.False(InputManager.controls.m_Camera_CameraZoom.enabled);
         Assert.Equal("Width 5.5 m     Side blend 0.2 m", ReadoutText().text);
-        // Side edges, size lines, four brackets and the two ends, all on the ground; the top end at the high marker.
+        // Side edges, size lines, four brackets and the two ends, all on the ground; a Slope's ends drawn alike.
         var lines = Lines("TotalTerrainOverlay");
         Assert.Equal(10, lines.Length);
         Assert.All(lines.SelectMany(Points), p => Assert.Equal(GameWorld.GroundAt(p.x, p.z) + 0.05f, p.y, 3));
-        Assert.Equal(90f, Points(lines.Single(l => l.startColor == PlacementLineStyle.TopColor))[0].x, 3);
-        Assert.Single(lines, l => l.startColor == PlacementLineStyle.BottomColor);
+        Assert.Equal(2, lines.Count(l => l.startColor == PlacementLineStyle.LevelColor));
         Assert.Equal(2, UnityEngine.Object.FindObjectsOfType<MeshRenderer>().Count(r => r.enabled && r.transform.parent.name == "TotalTerrainOverlay"));
 
         world.Builder.Cancel();
@@ -96,6 +95,10 @@ public class PlacementTests
         Assert.Equal((6f, 1f), (StripSettings.Width, StripSettings.SideBlend));
         Assert.Equal(10, Lines("TotalTerrainOverlay").Length);
         Assert.Equal(2, UnityEngine.Object.FindObjectsOfType<MeshRenderer>().Count(r => r.enabled && r.transform.parent.name == "TotalTerrainOverlay"));
+        // The Ramp's top end at its high marker.
+        var high = GameWorld.GroundAt(150f, 180f) > GameWorld.GroundAt(120f, 140f) ? 150f : 120f;
+        Assert.Equal(high, Points(Lines("TotalTerrainOverlay").Single(l => l.startColor == PlacementLineStyle.TopColor)).Average(p => p.x), 1);
+        Assert.Single(Lines("TotalTerrainOverlay"), l => l.startColor == PlacementLineStyle.BottomColor);
         world.Builder.Cancel();
     }
 

@@ -128,7 +128,7 @@ public static class EarthworkPlanner
         // Equal heights are settled by X, then Z, so giving the markers in either order yields the
         // same two ends.
         var startLower = startHeight != finishHeight
-            ? startHeight > finishHeight
+            ? startHeight < finishHeight
             : (start.X, start.Z).CompareTo((finish.X, finish.Z)) <= 0;
         return startLower
             ? (start, finish, startHeight, finishHeight)
