@@ -63,6 +63,6 @@ internal static partial class IntermediatePoints // the middle nodes go up with 
     }
 
     // The nodes between the markers.
-    private static readonly Vector3[] Between = new Vector3[8];
+    private static readonly Vector3[] Between = new Vector3[StripLimits.MaxControlPoints];
     private static readonly HashSet<string> LoggedErrors = new HashSet<string>();
 }

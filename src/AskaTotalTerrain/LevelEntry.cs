@@ -17,7 +17,7 @@ internal static class LevelEntry // the Rectangle and Oval Levels, cloned from t
 {
     internal const string SourceAssetName = "Item_Structures_TerrainLevelField";
     private const string BuilderBuddyGuid = "Brinelix.BrinelixMods.TerrainBuddy";
-    private const int SourceTemplateId = 12664862;
+    private const int SourceTemplateId = EarthworkItems.LevelFieldId;
 
     // Each shape keeps its own clone.
     internal static DynamicDimensionTemplate Source { get; private set; }

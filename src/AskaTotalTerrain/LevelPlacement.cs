@@ -180,7 +180,7 @@ internal static class LevelPlacement
 internal static class LevelSettings
 {
 	internal static float HeightOffset { get; private set; }
-	internal static float Blend { get; private set; } = 0.3f;
+	internal static float Blend { get; private set; } = LevelLimits.DefaultBlend;
 	internal static LevelShapeKind Shape { get; private set; }
 
 	private static readonly PlacementWheel Wheel = new PlacementWheel(Save);
@@ -207,7 +207,7 @@ internal static class LevelSettings
 				// shows as "+1.5", -0.5 as "-0.5" and zero as "0.0".
 				_settings = ModStrings.Get(
 					"placement.height_offset", HeightOffset.ToString("+0.0;-0.0;0.0")) +
-					"     " + ModStrings.Get("placement.blend_band", Blend.ToString("0.0"));
+					PlacementReadout.Separator + ModStrings.Get("placement.blend_band", Blend.ToString("0.0"));
 			}
 			// The text is rebuilt only when a setting changed, which nulls _readout, or when the
 			// whole-metre size moved, so a steady footprint reuses the same string every frame.
@@ -219,7 +219,7 @@ internal static class LevelSettings
 				_readout = width == 0
 					? _settings
 					: ModStrings.Get("placement.size", width, length) +
-					  "     " + _settings;
+					  PlacementReadout.Separator + _settings;
 			}
 			return _readout;
 		}
@@ -232,7 +232,7 @@ internal static class LevelSettings
 		HeightOffset = LevelLimits.StepHeightOffset(
 			HeightOffset, 0, Plugin.ConfigHeightLimit.Value);
 		// The kept blend is likewise held within 0.1 to 3.
-		Blend = System.Math.Clamp(Blend, 0.1f, 3f);
+		Blend = System.Math.Clamp(Blend, LevelLimits.MinBlend, LevelLimits.MaxBlend);
 		Shape = shape;
 		_readout = null;
 		Wheel.Begin();

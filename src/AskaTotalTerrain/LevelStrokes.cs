@@ -440,7 +440,7 @@ namespace AskaTotalTerrain
             if (_armedBlend is float.NaN) { return; }
             // The blend is floored, and an oval's floor is higher than a square's. Example: a
             // square with blend 0.1 runs at 0.3.
-            blendDistance = Math.Max(_armedBlend, _armedOval ? 1.25f : MinBrushBlend);
+            blendDistance = Math.Max(_armedBlend, _armedOval ? LevelLimits.MinOvalBrushBlend : MinBrushBlend);
             _strokeAt = new GroundPoint(position.x, position.z);
             // Only the CreateData that follows this call is masked; with no plan the brush keeps
             // the game's band.

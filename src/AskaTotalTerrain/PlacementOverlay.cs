@@ -80,7 +80,7 @@ internal static class PlacementOverlay
     {
         TerrainGround.Instance.Refresh();
         var (s, f, _, _) = EarthworkPlanner.Ends(new GroundPoint(start.x, start.z), new GroundPoint(finish.x, finish.z), TerrainGround.Instance);
-        if (MathF.Sqrt(((f.X - s.X) * (f.X - s.X)) + ((f.Z - s.Z) * (f.Z - s.Z))) < 0.5f)
+        if (MathF.Sqrt(((f.X - s.X) * (f.X - s.X)) + ((f.Z - s.Z) * (f.Z - s.Z))) < StripLimits.MinLength)
         {
             Hide();
             _haveKey = true;    // Not redrawn every frame while it stays too short.

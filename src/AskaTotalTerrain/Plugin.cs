@@ -1,4 +1,5 @@
 using AskaShared.Game;
+using AskaTotalTerrain.Core;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -36,11 +37,11 @@ public class Plugin : BasePlugin
 
         ConfigEnabled = Config.Bind("TotalTerrain", "Enabled", true,
             "Master on/off switch for this tool.");
-        ConfigHeightLimit = Config.Bind("TotalTerrain", "HeightLimit", 20f,
+        ConfigHeightLimit = Config.Bind("TotalTerrain", "HeightLimit", LevelLimits.DefaultHeightLimit,
             new ConfigDescription(
                 "How far in metres the mouse wheel can raise or lower a Rectangle or Oval from the ground " +
                 "where you click first.",
-                new AcceptableValueRange<float>(1f, 20f)));
+                new AcceptableValueRange<float>(LevelLimits.MinHeightLimit, LevelLimits.MaxHeightLimit)));
 
         if (ConfigEnabled.Value)
         {

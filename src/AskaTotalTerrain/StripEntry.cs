@@ -35,7 +35,7 @@ internal sealed class StripEntry
         Kind = kind;
 
         Entry = new EntryClone(
-            SourceAssetName, 12664876,
+            SourceAssetName, EarthworkItems.PathMakerId,
             "TotalTerrain_" + name,
             EarthworkItems.IdOf(kind),
             nameKey, descriptionKey,
@@ -64,7 +64,7 @@ internal sealed class StripEntry
 
         var clone = new SplineStructureTemplate(UnityEngine.Object.Instantiate(Source).Pointer);
         clone.maxControlPoints = 2f;
-        clone.maxSegmentLength = 111.99f;
+        clone.maxSegmentLength = StripLimits.MaxPlacedLength;
 
         Clone = clone;
         return clone;

@@ -12,16 +12,16 @@ internal static class StripSettings
     private static readonly PlacementWheel Wheel = new(SaveSideBlend);
 
     /// <summary>Metres the strip extends from the line, each side.</summary>
-    internal static float Width { get; private set; } = 4f;
+    internal static float Width { get; private set; } = StripLimits.DefaultWidth;
 
     /// <summary>How far the side banks are cut out beside the strip.</summary>
-    internal static float SideBlend { get; private set; } = 0.3f;
+    internal static float SideBlend { get; private set; } = StripLimits.DefaultSideBlend;
 
     private static string _readout;
     /// <summary>
     /// The text is built once and reused until a value changes or Begin clears it.
     /// </summary>
-    internal static string Readout => _readout ??= AskaShared.Game.ModStrings.Get("placement.width", Width.ToString("0.0")) + "     " + AskaShared.Game.ModStrings.Get("placement.side_blend", SideBlend.ToString("0.0"));
+    internal static string Readout => _readout ??= AskaShared.Game.ModStrings.Get("placement.width", Width.ToString("0.0")) + PlacementReadout.Separator + AskaShared.Game.ModStrings.Get("placement.side_blend", SideBlend.ToString("0.0"));
 
     internal static void Begin()
     {

@@ -637,6 +637,6 @@ public static class LevelLimits
         MaxSideBlend: 0f,
         MinHeightOffset: -LevelLimits.MaxHeightLimit,
         MaxHeightOffset: LevelLimits.MaxHeightLimit,
-        MinBlendBand: HeightOffsetStep,
+        MinBlendBand: MinBlend,
         MaxBlendBand: MaxBlend);
 }

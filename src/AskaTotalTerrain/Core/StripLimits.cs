@@ -13,7 +13,7 @@ public static class StripLimits
     ///   The limits Strip holds itself to. Shared with Level, so the two cannot drift apart.
     /// </summary>
     public static readonly EarthworkLimits Earthwork = new EarthworkLimits(
-        MinWidth, MaxWidth, WidthStep, MaxLength, MinSideBlend, MaxSideBlend, 0f, 0f, 0f, 0f);
+        MinWidth, MaxWidth, MinLength, MaxLength, MinSideBlend, MaxSideBlend, 0f, 0f, 0f, 0f);
 
     public const float MinWidth = 1.5f;
     public const float MaxWidth = 16f;
