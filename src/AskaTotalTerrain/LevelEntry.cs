@@ -97,10 +97,10 @@ internal sealed class LevelOvalCells
     // Cleared with each world, so no grid id outlives its world.
     internal static void ResetForWorld() => ByGrid.Clear();
 
+    internal EarthworkPlan Plan { get; }
     /// <summary>
     /// This turns true once HideOutsideCells has run, and never goes back.
     /// </summary>
-    internal EarthworkPlan Plan { get; }
     internal bool Hidden { get; private set; }
 
     private readonly LevelCellRole[] _roles;

@@ -31,23 +31,23 @@ internal static class PlacementOverlay
         }
 
         // Redrawn only when the place or the settings move. Nothing under the shape changes otherwise.
-        var a = PlacementMarkers.Start;
-        var b = PlacementMarkers.Finish;
-        var w = StripSettings.Width;
+        var start = PlacementMarkers.Start;
+        var finish = PlacementMarkers.Finish;
+        var width = StripSettings.Width;
         var blend = StripSettings.SideBlend;
-        if (_haveKey && a == _start && b == _finish && w == _width && blend == _sideBlend)
+        if (_haveKey && start == _start && finish == _finish && width == _width && blend == _sideBlend)
         {
             return;
         }
-        _start = a;
-        _finish = b;
-        _width = w;
+        _start = start;
+        _finish = finish;
+        _width = width;
         _sideBlend = blend;
         _haveKey = true;
 
         try
         {
-            Draw(a, b, w, blend);
+            Draw(start, finish, width, blend);
         }
         catch (Exception ex)
         {
@@ -79,8 +79,8 @@ internal static class PlacementOverlay
     private static void Draw(Vector3 start, Vector3 finish, float width, float sideBlend)
     {
         TerrainGround.Instance.Refresh();
-        var (s, f, _, _) = EarthworkPlanner.Ends(new GroundPoint(start.x, start.z), new GroundPoint(finish.x, finish.z), TerrainGround.Instance);
-        if (MathF.Sqrt(((f.X - s.X) * (f.X - s.X)) + ((f.Z - s.Z) * (f.Z - s.Z))) < StripLimits.MinLength)
+        var (low, high, _, _) = EarthworkPlanner.Ends(new GroundPoint(start.x, start.z), new GroundPoint(finish.x, finish.z), TerrainGround.Instance);
+        if (MathF.Sqrt(((high.X - low.X) * (high.X - low.X)) + ((high.Z - low.Z) * (high.Z - low.Z))) < StripLimits.MinLength)
         {
             Hide();
             _haveKey = true;    // Not redrawn every frame while it stays too short.
@@ -91,8 +91,8 @@ internal static class PlacementOverlay
         _lines.BeginFrame();
         _linesShown = true;
 
-        Centre[0] = (s.X, s.Z);
-        Centre[1] = (f.X, f.Z);
+        Centre[0] = (low.X, low.Z);
+        Centre[1] = (high.X, high.Z);
         var marks = PlacementStrip.Build(Centre, width / 2f, sideBlend, 0.5f, 0.25f, 0.15f);
 
         // The sides first, so the lines drawn after sit on top of them and read over the block face.
@@ -105,9 +105,9 @@ internal static class PlacementOverlay
         Path(marks.RightFillOuter, PlacementLineStyle.BlendEdgeColor, 0.02f);
         Path(marks.LeftSizeLine, PlacementLineStyle.SizeLineColor, 0.01f);
         Path(marks.RightSizeLine, PlacementLineStyle.SizeLineColor, 0.01f);
-        foreach (var block in marks.Brackets)
+        foreach (var bracket in marks.Brackets)
         {
-            Path(block, PlacementLineStyle.OutlineColor, 0.05f);
+            Path(bracket, PlacementLineStyle.OutlineColor, 0.05f);
         }
 
         // The two ends, in plain colours, so it is clear which place one of them is.

@@ -56,11 +56,11 @@ internal static class StripCapture
                 return;
             }
 
-            var s0 = PlacementMarkers.Start;
-            var f0 = PlacementMarkers.Finish;
+            var start = PlacementMarkers.Start;
+            var finish = PlacementMarkers.Finish;
             var record = new StripRecord(
                 entry.Kind, StripSettings.Width, StripSettings.SideBlend,
-                new GroundPoint(s0.x, s0.z), new GroundPoint(f0.x, f0.z));
+                new GroundPoint(start.x, start.z), new GroundPoint(finish.x, finish.z));
 
             var layout = __result.GetComponentInChildren<StructureSplineLayout>(true);
             if (layout == null)

@@ -35,16 +35,16 @@ internal static class StripSettings
     {
         // The wheel is read only while the placement markers are showing.
         if (!PlacementMarkers.Active) return;
-        var wheel = Wheel.Tick();
-        if (wheel == 0) return;
+        var notches = Wheel.Tick();
+        if (notches == 0) return;
         // With Alt held the wheel steps the side blend; otherwise it steps the width.
         if (PlacementWheel.AltHeld)
         {
-            var newBlend = StripLimits.StepSideBlend(SideBlend, wheel);
+            var newBlend = StripLimits.StepSideBlend(SideBlend, notches);
             if (newBlend != SideBlend) { SideBlend = newBlend; _readout = null; Wheel.SaveWhenSettled(); }
             return;
         }
-        var newWidth = StripLimits.StepWidth(Width, wheel);
+        var newWidth = StripLimits.StepWidth(Width, notches);
         // At a limit the step returns the same value, and then the readout is kept as it is.
         if (newWidth != Width) { Width = newWidth; _readout = null; }
     }

@@ -7,8 +7,8 @@ namespace AskaTotalTerrain.Core;
 /// Where the earthwork will be made, worked out before anything is changed.
 /// </summary>
 public sealed record EarthworkPlan(
-    GroundPoint? TopMarker,
-    GroundPoint? BottomMarker,
+    GroundPoint? LowEnd,
+    GroundPoint? HighEnd,
     IReadOnlyList<EarthworkNode> Nodes)
 {
     /// <summary>The spline stroke to shape along, or none.</summary>
@@ -91,7 +91,7 @@ public sealed record EarthworkPlan(
 }
 
 /// <summary>
-/// Where a strip command is to put the ground: the line from its top to its bottom, and the target
+/// Where a strip command is to put the ground: the line from its low end to its high end, and the target
 /// heights of the columns across it at either end.
 /// </summary>
 internal sealed class StripFrame
@@ -99,34 +99,34 @@ internal sealed class StripFrame
     // How far past an end a point may lie and still count, in metres.
     private const float EndTolerance = 0.001f;
 
-    // Where each column stands across the strip, and its target height at the top end.
+    // Where each column stands across the strip, and its target height at the low end.
     private readonly float[] _offsets;
-    private readonly float[] _topHeights;
+    private readonly float[] _lowHeights;
 
-    // Each column's target height at the bottom end.
-    private readonly float[] _bottomHeights;
+    // Each column's target height at the high end.
+    private readonly float[] _highHeights;
 
-    /// <param name="top">The top end of the strip.</param>
-    /// <param name="bottom">The bottom end of the strip.</param>
+    /// <param name="low">The low end of the strip.</param>
+    /// <param name="high">The high end of the strip.</param>
     /// <param name="offsets">Where each column stands across the strip, in ascending order.</param>
-    /// <param name="topHeights">The target of each of those columns at the top end.</param>
-    /// <param name="bottomHeights">The target of each of those columns at the bottom end.</param>
-    internal StripFrame(GroundPoint top, GroundPoint bottom, float[] offsets, float[] topHeights, float[] bottomHeights)
+    /// <param name="lowHeights">The target of each of those columns at the low end.</param>
+    /// <param name="highHeights">The target of each of those columns at the high end.</param>
+    internal StripFrame(GroundPoint low, GroundPoint high, float[] offsets, float[] lowHeights, float[] highHeights)
     {
-        Top = top;
-        float dx = bottom.X - top.X;
-        float dz = bottom.Z - top.Z;
-        // Top and bottom must differ: Length divides the axis here and the fraction in
+        Low = low;
+        float dx = high.X - low.X;
+        float dz = high.Z - low.Z;
+        // Low and high must differ: Length divides the axis here and the fraction in
         // TryTargetHeightAt.
         Length = MathF.Sqrt(dx * dx + dz * dz);
         AxisX = dx / Length;
         AxisZ = dz / Length;
         _offsets = offsets;
-        _topHeights = topHeights;
-        _bottomHeights = bottomHeights;
+        _lowHeights = lowHeights;
+        _highHeights = highHeights;
     }
 
-    internal GroundPoint Top { get; }
+    internal GroundPoint Low { get; }
 
     internal float Length { get; }
 
@@ -148,8 +148,8 @@ internal sealed class StripFrame
     internal bool TryTargetHeightAt(float x, float z, out float height)
     {
         height = float.NaN;
-        float dx = x - Top.X;
-        float dz = z - Top.Z;
+        float dx = x - Low.X;
+        float dz = z - Low.Z;
         float along = dx * AxisX + dz * AxisZ;
         // The tolerance lets a point that lies on an end up to rounding still count. The clamp
         // below keeps the fraction within 0..1 for such points.
@@ -182,9 +182,9 @@ internal sealed class StripFrame
         return true;
     }
 
-    /// <summary>A column's target, blended from its top height to its bottom height by the fraction along the strip.</summary>
+    /// <summary>A column's target, blended from its height at the low end to its height at the high end by the fraction along the strip.</summary>
     internal float ColumnHeight(int column, float fraction) =>
-        _topHeights[column] * (1f - fraction) + _bottomHeights[column] * fraction;
+        _lowHeights[column] * (1f - fraction) + _highHeights[column] * fraction;
 }
 
 /// <summary>
@@ -288,7 +288,7 @@ internal sealed class OvalFrame
     {
         // Nodes sit on a world-aligned 0.5 m grid, not on the oval's axes. So the world box around
         // the cell is scanned first, and each node is then tested against the turned square.
-        const float span = LevelLimits.CellSize / 4f; // CellSize / 4
+        const float span = LevelLimits.CellSize / 4f;
         int firstColumn = (int)MathF.Ceiling((cell.X - _cellReach) / span);
         int lastColumn = (int)MathF.Floor((cell.X + _cellReach) / span);
         int firstRow = (int)MathF.Ceiling((cell.Z - _cellReach) / span);
@@ -385,18 +385,18 @@ internal sealed class OvalFrame
     {
         // The axes are swapped so that QuadrantDistance always sees e0 >= e1. Its on-axis branch
         // needs e0² - e1² >= 0.
-        bool across = _halfZ > _halfX;
-        double longSide = across ? _halfZ : _halfX;
-        double shortSide = across ? _halfX : _halfZ;
-        double alongLong = Math.Abs(across ? localZ : localX);
-        double acrossLong = Math.Abs(across ? localX : localZ);
+        bool swapped = _halfZ > _halfX;
+        double longSide = swapped ? _halfZ : _halfX;
+        double shortSide = swapped ? _halfX : _halfZ;
+        double alongLong = Math.Abs(swapped ? localZ : localX);
+        double acrossLong = Math.Abs(swapped ? localX : localZ);
 
         double distance = QuadrantDistance(longSide, shortSide, alongLong, acrossLong,
             out double nearLong, out double nearShort);
         // The nearest point is mirrored back to the point's own signs; a zero coordinate counts as
         // positive.
-        nearX = (across ? nearShort : nearLong) * (localX < 0 ? -1d : 1d);
-        nearZ = (across ? nearLong : nearShort) * (localZ < 0 ? -1d : 1d);
+        nearX = (swapped ? nearShort : nearLong) * (localX < 0 ? -1d : 1d);
+        nearZ = (swapped ? nearLong : nearShort) * (localZ < 0 ? -1d : 1d);
         return distance;
     }
 
@@ -437,13 +437,13 @@ internal sealed class OvalFrame
         }
 
         // Here y1 is 0, so the point lies on the long axis. Example: e0 4, e1 2, y0 1 gives
-        // crossed 4 and close 12, so theta is 1/3. The nearest point is then (4/3, about 1.886)
+        // numerator 4 and denominator 12, so theta is 1/3. The nearest point is then (4/3, about 1.886)
         // rather than the vertex (4, 0).
-        double crossed = e0 * y0;
-        double close = e0 * e0 - e1 * e1;
-        if (crossed < close) // on the long axis, close enough to the centre that the nearest point lies off it
+        double numerator = e0 * y0;
+        double denominator = e0 * e0 - e1 * e1;
+        if (numerator < denominator) // on the long axis, close enough to the centre that the nearest point lies off it
         {
-            double theta = crossed / close;
+            double theta = numerator / denominator;
             x0 = e0 * theta;
             x1 = e1 * Math.Sqrt(1d - theta * theta);
             return Math.Sqrt((x0 - y0) * (x0 - y0) + x1 * x1);

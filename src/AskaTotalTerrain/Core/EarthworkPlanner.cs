@@ -39,12 +39,12 @@ public static class EarthworkPlanner
         // The two ends, ordered, with the ground height read at each.
         var (low, high, lowHeight, highHeight) = Ends(start, finish, live);
 
-        // rise and run are the X and Z spans from low to high, and dividing by length makes a unit
+        // spanX and spanZ are the X and Z spans from low to high, and dividing by length makes a unit
         // direction. From (0, 0) to (3, 4) the length is 5, along is (0.6, 0.8) and across is
         // (-0.8, 0.6).
-        var rise = high.X - low.X;
-        var run = high.Z - low.Z;
-        var along = (rise / length, run / length);
+        var spanX = high.X - low.X;
+        var spanZ = high.Z - low.Z;
+        var along = (spanX / length, spanZ / length);
         var across = (-along.Item2, along.Item1);           // 90 degrees to the strip
         // There is always at least one column and one row. Columns are rounded to whole 0.5 m
         // steps and then stretched to fill the width: 3.2 m gives 6 columns of about 0.533 m, and
@@ -57,55 +57,55 @@ public static class EarthworkPlanner
 
         // Each column's offset across the strip and the height at either end of it; a ramp
         // uses the two end heights for every column.
-        var columnHeights = new float[columns];
+        var columnOffsets = new float[columns];
         var startHeights = new float[columns];
         var finishHeights = new float[columns];
         for (var column = 0; column < columns; column++)
         {
             // Column centres: a 3 m width with 6 columns gives offsets -1.25, -0.75 and so on up
             // to 1.25.
-            var across0 = -half + (column + 0.5f) * columnWidth;
-            columnHeights[column] = across0;
+            var offset = -half + (column + 0.5f) * columnWidth;
+            columnOffsets[column] = offset;
             if (kind == EarthworkKind.Ramp) { startHeights[column] = lowHeight; finishHeights[column] = highHeight; }
             else
             {
                 // A strip reads the ground under each column at both ends, so each column can
                 // start and finish at its own height.
-                startHeights[column] = HeightAt(live, low.X + across.Item1 * across0, low.Z + across.Item2 * across0);
-                finishHeights[column] = HeightAt(live, high.X + across.Item1 * across0, high.Z + across.Item2 * across0);
+                startHeights[column] = HeightAt(live, low.X + across.Item1 * offset, low.Z + across.Item2 * offset);
+                finishHeights[column] = HeightAt(live, high.X + across.Item1 * offset, high.Z + across.Item2 * offset);
             }
         }
-        var strip = new StripFrame(low, high, columnHeights, startHeights, finishHeights);
+        var strip = new StripFrame(low, high, columnOffsets, startHeights, finishHeights);
 
         // Extra columns on each side for as long as the side blend still has weight.
-        int strok = 0;
-        while (SideWeight(((strok + 0.5f) * columnWidth), sideBlend) > 0f) strok++;
+        int sideColumns = 0;
+        while (SideWeight(((sideColumns + 0.5f) * columnWidth), sideBlend) > 0f) sideColumns++;
 
-        // The capacity is exact: strok extra columns on each side, times rows + 1 because both end
+        // The capacity is exact: sideColumns extra columns on each side, times rows + 1 because both end
         // rows are included. With a 1 m side blend and 0.5 m columns, 0.25 and 0.75 still have
-        // weight and 1.25 does not, so strok is 2.
-        var nodes = new List<EarthworkNode>((columns + 2 * strok) * (rows + 1));
-        for (var column = -strok; column < columns + strok; column++)
+        // weight and 1.25 does not, so sideColumns is 2.
+        var nodes = new List<EarthworkNode>((columns + 2 * sideColumns) * (rows + 1));
+        for (var column = -sideColumns; column < columns + sideColumns; column++)
         {
             // Columns outside the strip copy the heights of the nearest edge column.
             var ghostColumn = Math.Clamp(column, 0, columns - 1);
-            var across0 = -half + (column + 0.5f) * columnWidth;
+            var offset = -half + (column + 0.5f) * columnWidth;
             // The distance out from the column's own position, not from the clamped column
             // its height is read from.
-            var beyondEdge = Abs(across0) - half;
+            var beyondEdge = Abs(offset) - half;
             // Inside the strip beyondEdge is negative, so the weight is 1. The extra columns sit
-            // (k + 0.5) column widths past the edge, the same distances the strok loop tested.
+            // (k + 0.5) column widths past the edge, the same distances the sideColumns loop tested.
             var weight = SideWeight(beyondEdge, sideBlend);
             for (var row = 0; row <= rows; row++)
             {
                 // t runs from 0 at the low end to 1 at the high end, with both ends included.
                 var t = (float)row / rows;
-                var beside = length * t;
+                var distance = length * t;
                 nodes.Add(new(
                     Column: column,
                     Row: row,
-                    X: low.X + along.Item1 * beside + across.Item1 * across0,
-                    Z: low.Z + along.Item2 * beside + across.Item2 * across0,
+                    X: low.X + along.Item1 * distance + across.Item1 * offset,
+                    Z: low.Z + along.Item2 * distance + across.Item2 * offset,
                     TargetHeight: strip.ColumnHeight(ghostColumn, t),
                     Weight: weight));
             }
@@ -233,11 +233,11 @@ public static class EarthworkPlanner
         // Keys are fractions of the whole reach: a 1.5 m half width and a 1 m blend give a 2.5 m
         // reach and a shoulder at 0.6. This is only called with sideBlend above zero, so the
         // shoulder lies below 1.
-        var halfWidth2 = halfWidth + sideBlend;
-        return new SplineStrokeShape(halfWidth2, new CurveKey[]
+        var reach = halfWidth + sideBlend;
+        return new SplineStrokeShape(reach, new CurveKey[]
         {
             new(0f, 1f),
-            new(halfWidth / halfWidth2, 1f),
+            new(halfWidth / reach, 1f),
             new(1f, 0f),
         });
     }

@@ -26,16 +26,14 @@ public static class HoeStroke
         if (!(normalizedPerMetre > 0f)) return false;
 
         // A negative valid depth counts as zero.
-        float validDepthMost = Math.Max(validDepth, 0f);
+        float depth = Math.Max(validDepth, 0f);
         // Example: valid depth 0.2 at a rate of 0.1 per metre gives lowest 2.05 and highest 9.95.
-        double lowest = (double)validDepthMost / normalizedPerMetre + DepthMargin;
-        double highest = 1.0 / normalizedPerMetre - DepthMargin;
-        float to = (float)lowest;
-        float from = (float)highest;
+        float lowest = (float)((double)depth / normalizedPerMetre + DepthMargin);
+        float highest = (float)(1.0 / normalizedPerMetre - DepthMargin);
         // This rejects an empty or inverted range, and a NaN from either bound.
-        if (!(to < from)) return false;
+        if (!(lowest < highest)) return false;
 
-        range = new TargetRange(to, from);
+        range = new TargetRange(lowest, highest);
         return true;
     }
 }
