@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 
 namespace AskaTotalTerrain;
@@ -33,7 +32,7 @@ internal static class EmbeddedSprite
 
         // LoadImage resizes the texture to the PNG's size, so 2x2 is only a starting size.
         Texture2D texture = new(2, 2, TextureFormat.RGBA32, false);
-        if (!UnityEngine.ImageConversion.LoadImage(texture, (Il2CppStructArray<byte>)bytes.ToArray()))
+        if (!UnityEngine.ImageConversion.LoadImage(texture, bytes.ToArray()))
         {
             throw new InvalidOperationException("the embedded image " + resourceName + " is not a readable PNG");
         }

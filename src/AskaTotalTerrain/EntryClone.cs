@@ -20,7 +20,7 @@ namespace AskaTotalTerrain
         internal const string AssetPrefix = "TotalTerrain_";
         private static bool _granting;
         private static float _grantWindowUntil;
-        private static SSSGame.UI.BuildItemsTabPage? _lastPage;
+        private static BuildItemsTabPage? _lastPage;
         private static PlayerBuilder? _builder;
         private static PlayerInventory? _inventory;
 

@@ -265,7 +265,7 @@ internal sealed class LevelOvalCells
             }
             else if (roles[cell] == LevelCellRole.Rim)
             {
-                judgedNodes[cell] = new System.Collections.Generic.List<GroundPoint>(plan.OvalCellJudgedNodes(point)).ToArray();
+                judgedNodes[cell] = plan.OvalCellJudgedNodes(point).ToArray();
             }
         }
 

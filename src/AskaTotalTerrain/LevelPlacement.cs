@@ -413,7 +413,7 @@ internal static class LevelOverlay
 	}
 
 	private static float BeginDraw(
-		AskaTotalTerrain.Core.EarthworkShape shape, float offset, float blend)
+		EarthworkShape shape, float offset, float blend)
 	{
 		TerrainGround.Instance.Refresh();
 		float level = EarthworkPlanner.LevelTarget(

@@ -21,7 +21,7 @@ internal static class StripSettings
     /// <summary>
     /// The text is built once and reused until a value changes or Begin clears it.
     /// </summary>
-    internal static string Readout => _readout ??= AskaShared.Game.ModStrings.Get("placement.width", Width.ToString("0.0")) + PlacementReadout.Separator + AskaShared.Game.ModStrings.Get("placement.side_blend", SideBlend.ToString("0.0"));
+    internal static string Readout => _readout ??= ModStrings.Get("placement.width", Width.ToString("0.0")) + PlacementReadout.Separator + ModStrings.Get("placement.side_blend", SideBlend.ToString("0.0"));
 
     internal static void Begin()
     {

@@ -46,7 +46,7 @@ public class ReloadTests
     [Fact]
     public void ReloadedSaveGivesBackTemplatesRecordsAndOvalsAndPrunesTheGoneStrip()
     {
-        var world = Host.World("reload-job");
+        var world = Host.World("reload-session");
         // The ground's tiles are read again a second after the last read.
         Engine.Seconds(1.1f);
         Strip(world, 919191601, 100f);
@@ -55,7 +55,7 @@ public class ReloadTests
         Level(world, 919191602, 120f);
         Level(world, 919191604, 160f);
         Engine.Seconds(1f);
-        Assert.Equal(5, File.ReadAllLines(FileOf("reload-job")).Length);
+        Assert.Equal(5, File.ReadAllLines(FileOf("reload-session")).Length);
         world.Remove(gone);
         var save = world.Save();
 
@@ -67,9 +67,9 @@ public class ReloadTests
         var oval = reloaded[3].GetComponentInChildren<TerraformingGrid>();
         Assert.Null(StripRecordStore.SessionId);
         Assert.True(oval.grid[0]);
-        world.Storage.ActiveSessionID = "reload-job";
+        world.Storage.ActiveSessionID = "reload-session";
         Engine.Seconds(3f);
-        Assert.Contains(log(), l => l.Contains("loaded 5 unfinished strips for session reload-job"));
+        Assert.Contains(log(), l => l.Contains("loaded 5 unfinished strips for session reload-session"));
         Assert.Equal(new[] { 919191601, 919191603, 919191602, 919191604 }, Templates(world));
 
         var strike = reloaded[0].GetComponentInChildren<TerraformingSplineInteraction>();
@@ -86,7 +86,7 @@ public class ReloadTests
         Assert.False(oval.CellShown[0]);
         Assert.True(oval.grid[14]);
         Assert.Contains(log(), l => l.Contains("deleted 1 records whose strip is gone"));
-        Assert.Equal(4, File.ReadAllLines(FileOf("reload-job")).Length);
+        Assert.Equal(4, File.ReadAllLines(FileOf("reload-session")).Length);
     }
 
     [Fact]

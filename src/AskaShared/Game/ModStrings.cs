@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using BepInEx.Logging;
 using SandSailorStudio.Localization;
 
@@ -37,7 +36,6 @@ namespace AskaShared.Game
         private static string _prefix;
         private static Dictionary<string, Dictionary<string, string>> _table;
         private static bool _loadFailed;
-        private static readonly Regex Placeholder = new Regex(@"\{\d+\}");
         /// <summary>
         /// Ids already warned about, so each gap is logged once per session. A key alone marks a
         /// missing english entry, and "key/language" marks a missing translation.

@@ -75,7 +75,6 @@ public sealed record EarthworkPlan(
     /// </summary>
     public bool TryTargetHeightAt(float x, float z, out float height)
     {
-        height = float.NaN;
         var frame = Strip ?? throw new InvalidOperationException("Only a Slope or Ramp plan has a strip.");
         return frame.TryTargetHeightAt(x, z, out height);
     }

@@ -136,5 +136,5 @@ public readonly record struct StripKey(
     /// gives "-0.05".
     /// </summary>
     private static string Metres(int centimetres) =>
-        ((decimal)centimetres / 100m).ToString("0.00", CultureInfo.InvariantCulture);
+        (centimetres / 100m).ToString("0.00", CultureInfo.InvariantCulture);
 }
