@@ -274,10 +274,10 @@ namespace AskaTotalTerrain
             Apply(grid, target);
             if (shape is OvalShape oval) { LevelOvalCells.Register(grid, oval, placed.Blend); }
 
-            Vector3 p = owner.transform.position;
+            Vector3 position = owner.transform.position;
             if (StripRecordStore.TryLevelKeyOf(owner, out StripKey key))
             {
-                StripRecordStore.Add(key, StripRecord.Level(placed.Blend, new GroundPoint(p.x, p.z), placed.Shape));
+                StripRecordStore.Add(key, StripRecord.Level(placed.Blend, new GroundPoint(position.x, position.z), placed.Shape));
             }
             else
             {

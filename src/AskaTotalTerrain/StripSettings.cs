@@ -11,7 +11,7 @@ internal static class StripSettings
 {
     private static readonly PlacementWheel Wheel = new(SaveSideBlend);
 
-    /// <summary>Metres the strip extends from the line, each side.</summary>
+    /// <summary>The strip's full width, in metres; each side reaches half of it from the line.</summary>
     internal static float Width { get; private set; } = StripLimits.DefaultWidth;
 
     /// <summary>How far the side banks are cut out beside the strip.</summary>
